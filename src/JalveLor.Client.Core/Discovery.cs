@@ -99,7 +99,7 @@ public static partial class Discovery
             // by calling Socket.IOControl directly), so .NET may throw — harmless: with a shared source
             // port the OS evicts the entry on recvfrom() instead (§11.6.17 rationale).
             try { udp.Client.IOControl(unchecked((int)0x9800000C), [0, 0, 0, 0], null); }
-            catch (SocketException) { }
+            catch (Exception e) when (e is SocketException or PlatformNotSupportedException) { }
             try { udp.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1); }
             catch (SocketException) { }
 

@@ -1,5 +1,7 @@
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace JalveLor.Client.Core;
 
@@ -25,6 +27,31 @@ public static class LocalServer
         "JalveLor Public", "local-server.json");
 
     public static LocalServerNote? Read(string path, out string reason) => Read(path, out reason, true);
+
+    /// <summary>The note as the service wrote it (camelCase JSON), or null with the reason.</summary>
+    internal static LocalServerNote? Read(string path, out string reason, bool checkAcl)
+    {
+        var file = new FileInfo(path);
+        if (!file.Exists)
+        {
+            reason = "no local-server note";
+            return null;
+        }
+        if (checkAcl && !IsProtected(file.GetAccessControl(), out reason)) return null;
+        LocalServerNote? note;
+        try { note = JsonSerializer.Deserialize<LocalServerNote>(File.ReadAllBytes(path), JsonSerializerOptions.Web); }
+        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { note = null; }
+        reason = note switch
+        {
+            null => "the note is not readable JSON",
+            { Port: < 1 or > 65535 } => "the note's port is out of range",
+            { Scheme: not ("https" or "http") } => "the note's scheme is not https or http",
+            { Scheme: "https", CertSha256: var sha } when sha is null || !Regex.IsMatch(sha, "^[0-9a-fA-F]{64}$") =>
+                "the note has no certificate fingerprint",
+            _ => "",
+        };
+        return reason.Length == 0 ? note : null;
+    }
 
     // SYSTEM, Administrators, the service SIDs — nothing else may write the note.
     public static HashSet<SecurityIdentifier> TrustedSids()

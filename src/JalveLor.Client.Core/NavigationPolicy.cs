@@ -14,7 +14,7 @@ public sealed class NavigationPolicy
 
     public static bool IsPicker(Uri u) => Addresses.SameOrigin(u, PickerOrigin);
 
-    public bool Allows(Uri u, bool hostInitiated)
+    public bool Allows(Uri u, bool hostInitiated = false)
     {
         if (u.Scheme == "about" && u.AbsolutePath == "blank") return true;
         if (u.Scheme != Uri.UriSchemeHttps && u.Scheme != Uri.UriSchemeHttp) return false;

@@ -14,3 +14,19 @@ public sealed class PinMismatchException(string presented) : Exception("The serv
 {
     public string Presented { get; } = presented;
 }
+
+/// <summary>The lowercase-hex SHA-256 of a DER certificate, and the one way two are compared.</summary>
+public static class Fingerprint
+{
+    public static string Of(byte[] der) => Convert.ToHexStringLower(SHA256.HashData(der));
+
+    public static string Of(X509Certificate2 cert) => Of(cert.RawData);
+
+    /// <summary>Case and ':' separators don't count; compared in fixed time. Nothing matches an empty pin.</summary>
+    public static bool Equal(string? a, string? b)
+    {
+        if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
+        static byte[] Bytes(string s) => System.Text.Encoding.UTF8.GetBytes(s.Replace(":", "").ToLowerInvariant());
+        return CryptographicOperations.FixedTimeEquals(Bytes(a), Bytes(b));
+    }
+}
