@@ -39,9 +39,10 @@ public sealed class PinnedTransport : IDisposable
             handler.SslOptions = new SslClientAuthenticationOptions
             {
                 RemoteCertificateValidationCallback = (_, cert, _, _) =>
-                    cert is not null && Fingerprint.Equal(Fingerprint.Of(cert.GetRawCertData()), pin)
-                        ? true
-                        : throw new PinMismatchException(cert is null ? "" : Fingerprint.Of(cert.GetRawCertData())),
+                {
+                    var presented = cert is null ? "" : Fingerprint.Of(cert.GetRawCertData());
+                    return Fingerprint.Equal(presented, pin) ? true : throw new PinMismatchException(presented);
+                },
             };
         }
         _http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
