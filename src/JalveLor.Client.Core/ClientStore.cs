@@ -49,7 +49,11 @@ public sealed class ClientStore(string folder)
         File.Move(temp, FilePath, overwrite: true);
     }
 
-    public SavedServer? Find(Uri origin) => State.Servers.FirstOrDefault(s => s.Origin == Addresses.Key(origin));
+    public SavedServer? Find(Uri origin)
+    {
+        var key = Addresses.Key(origin);
+        return State.Servers.FirstOrDefault(s => s.Origin == key);
+    }
 
     public SavedServer Remember(Uri origin, string? name, string? pin, string? systemId, DateTimeOffset now)
     {

@@ -62,7 +62,7 @@ public sealed class PinnedTransport : IDisposable
                 req.Content?.Headers.TryAddWithoutValidation(name, value);
 
         HttpResponseMessage res;
-        try { res = await _http.SendAsync(req, deadline.Token).ConfigureAwait(false); }
+        try { res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, deadline.Token).ConfigureAwait(false); }
         catch (HttpRequestException ex) when (Mismatch(ex) is { } pm) { throw pm; }
         using (res)
         {
