@@ -9,7 +9,7 @@ namespace JalveLor.Client.Core;
 /// <param name="SystemId">Null when the server doesn't say; designation is still by cert pin.</param>
 public sealed record DiscoveredServer(string Address, string? SystemId, string SystemName, string Version)
 {
-    public Uri Origin => new($"https://{Address}:{4186}/");
+    public Uri Origin => new($"https://{Address}:{Addresses.ServerPort}/");
 }
 
 /// <summary>
@@ -106,7 +106,7 @@ public static partial class Discovery
             // A send failure (no route / no multicast capability) just skips that destination. Both
             // documented destination views, no interface enumeration: the fixed group over
             // IPAddress.Any, and the limited broadcast on the same any-addressed socket — the OS
-            // picks the default-route interface for both (§11.6.6, cross-host d5f5b9 finding).
+            // picks the default-route interface for both (§11.6.6).
             foreach (var t in targets ?? [Group, IPAddress.Broadcast])
             {
                 try { await udp.SendAsync(probe, new IPEndPoint(t, port), ct).ConfigureAwait(false); }
@@ -127,9 +127,9 @@ public static partial class Discovery
                     if (!Addresses.IsPrivateIPv4(src)) continue;
                     string from = src.ToString();
                     if (found.ContainsKey(from)) continue;
-                    if (ParseReply(r.Buffer, nonce) is var p && p is not null)
-                        found[from] = new DiscoveredServer(from, p.Value.SystemId,
-                            p.Value.SystemName, p.Value.Version);
+                    if (ParseReply(r.Buffer, nonce) is { } p)
+                        found[from] = new DiscoveredServer(from, p.SystemId,
+                            p.SystemName, p.Version);
                 }
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { /* timeout = done */ }
