@@ -26,7 +26,7 @@ internal sealed class MainForm : Form
 {
     private static readonly Color Ink = Color.FromArgb(15, 18, 23);
     private static readonly Color Line = Color.FromArgb(42, 49, 60);
-    private static readonly Color Text1 = Color.FromArgb(217, 222, 229);
+    private static readonly Color TextColor = Color.FromArgb(217, 222, 229);
     private static readonly Color Muted = Color.FromArgb(154, 164, 178);
     private static readonly Color NightBlue = Color.FromArgb(84, 198, 224);
 
@@ -176,7 +176,7 @@ internal sealed class MainForm : Form
             AutoSize = false,
             BackColor = Ink,
             Dock = DockStyle.Fill,
-            ForeColor = Text1,
+            ForeColor = TextColor,
             TextAlign = ContentAlignment.MiddleLeft,
             AutoEllipsis = true,
             UseMnemonic = false,
@@ -197,7 +197,7 @@ internal sealed class MainForm : Form
             Dock = DockStyle.Right,
             Width = 96,
             FlatStyle = FlatStyle.Flat,
-            ForeColor = Text1,
+            ForeColor = TextColor,
             BackColor = Color.FromArgb(26, 32, 41),
             TabIndex = 1,
             AccessibleName = "Switch server",
@@ -392,9 +392,7 @@ internal sealed class MainForm : Form
         // to wait for, so it is pushed to at once.
         if (_web.CoreWebView2 is { } view)
         {
-            var at = view.Source;
-            if (at is not null && Uri.TryCreate(at, UriKind.Absolute, out var here) &&
-                NavigationPolicy.IsPicker(here))
+            if (Uri.TryCreate(view.Source, UriKind.Absolute, out var here) && NavigationPolicy.IsPicker(here))
             {
                 PushState();
                 return;
@@ -993,7 +991,7 @@ internal sealed class MainForm : Form
 
         ShowPicker(Msg("danger",
             $"{name} presented a different certificate than the one you trusted. JalveLor " +
-            $"stopped, to keep you safe. Choose the server again to see the details."));
+            "stopped, to keep you safe. Choose the server again to see the details."));
     }
 
     // ---- the shell's own edges ----------------------------------------
@@ -1008,8 +1006,7 @@ internal sealed class MainForm : Form
 
     private void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
-        var at = Uri.TryCreate(_web.CoreWebView2.Source, UriKind.Absolute, out var u) ? u : null;
-        if (at is not null && NavigationPolicy.IsPicker(at)) return;
+        if (Uri.TryCreate(_web.CoreWebView2.Source, UriKind.Absolute, out var at) && NavigationPolicy.IsPicker(at)) return;
         if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled &&
             _server is not null)
         {
